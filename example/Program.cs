@@ -32,8 +32,6 @@ namespace Meshell.Example
                 Console.Error.WriteLine($"Can't read {args[0]}: {e.Message}");
                 return 1;
             }
-            foreach (var obj in doc.Objects)
-                doc.Objects.Select(obj.Id);
             var before = doc.Objects.Select(o => o.Id).ToList();
 
             if (!RhinoApp.RunScript(string.Join(" ", args.Skip(2)), false))
@@ -62,7 +60,7 @@ namespace Meshell.Example
 
         /// <summary>
         /// Each o or g object becomes a mesh of its faces, except that an object of one four-sided face
-        /// becomes a surface through its corners.
+        /// becomes a surface through its corners. What is imported is selected.
         /// </summary>
         public static void Import(RhinoDoc doc, IEnumerable<string> lines)
         {
@@ -86,7 +84,7 @@ namespace Meshell.Example
                 var c = faces[0].Select(i => points[i]).ToArray();
                 if (faces.Count == 1 && c.Length == 4)
                 {
-                    doc.Objects.AddSurface(new Surface(c[0], c[1], c[2], c[3]));
+                    doc.Objects.Select(doc.Objects.AddSurface(new Surface(c[0], c[1], c[2], c[3])));
                     continue;
                 }
                 var mesh = new Mesh();
@@ -99,7 +97,7 @@ namespace Meshell.Example
                         mesh.Faces.AddFace(f[0], f[1], f[2], f[3]);
                 }
                 mesh.Vertices.CullUnused();
-                doc.Objects.AddMesh(mesh);
+                doc.Objects.Select(doc.Objects.AddMesh(mesh));
             }
         }
 
