@@ -47,18 +47,17 @@ namespace Rhino
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel, Nothing, Failure }
+    public enum Result { Success, Cancel, Failure }
 
     public enum RunMode { Interactive, Scripted }
 
     [Flags]
-    public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, Transparent = 4 }
+    public enum Style { None = 0, ScriptRunner = 2 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class CommandStyleAttribute : Attribute
     {
-        public CommandStyleAttribute(Style styles) { Styles = styles; }
-        public Style Styles { get; }
+        public CommandStyleAttribute(Style styles) { }
     }
 
     public abstract class Command
@@ -118,7 +117,7 @@ namespace Rhino.Display
 namespace Rhino.DocObjects
 {
     [Flags]
-    public enum ObjectType { None = 0, Point = 1, Curve = 4, Surface = 8, Brep = 16, Mesh = 32 }
+    public enum ObjectType { None = 0, Curve = 4, Surface = 8, Mesh = 32 }
 
     public class RhinoObject
     {
@@ -193,7 +192,7 @@ namespace Rhino.DocObjects
 
 namespace Rhino.Input
 {
-    public enum GetResult { Nothing, Cancel, Option, Object }
+    public enum GetResult { Cancel, Option, Object }
 }
 
 namespace Rhino.Input.Custom
