@@ -30,26 +30,29 @@ void mesher_lock_vertex(SM* m, int i) { locked(m)[V(i)] = true; }
 
 // Remeshes to the target edge length. Locked vertices stay, and so do edges between two of them;
 // the other border edges are first split to within 4/3 of the target, as CGAL needs for protected borders.
-// Returns 0 when CGAL refused (a locked edge longer than 4/3 of the target): the mesh is then unchanged.
+// Returns 0, with the mesh unchanged, when a locked edge is longer than that: CGAL can't keep it.
 int mesher_uniform_remeshing(SM* m, double edge_length, int iterations)
 {
+    double high = 4.0 / 3.0 * edge_length;
     auto vl = locked(m);
     auto el = m->add_property_map<SM::Edge_index, bool>("e:locked", false).first;
     std::vector<SM::Edge_index> border;
     for (SM::Edge_index e : m->edges())
     {
         el[e] = vl[m->vertex(e, 0)] && vl[m->vertex(e, 1)];
-        if (!el[e] && m->is_border(e)) border.push_back(e);
+        if (el[e] && CGAL::squared_distance(m->point(m->vertex(e, 0)), m->point(m->vertex(e, 1))) > high * high)
+            return 0;
+        if (!el[e] && m->is_border(e))
+            border.push_back(e);
     }
-    int done = 1;
     try {
-        PMP::split_long_edges(border, 4.0 / 3.0 * edge_length, *m, PMP::parameters::edge_is_constrained_map(el));
+        PMP::split_long_edges(border, high, *m, PMP::parameters::edge_is_constrained_map(el));
         PMP::isotropic_remeshing(faces(*m), edge_length, *m,
             PMP::parameters::number_of_iterations(iterations).vertex_is_constrained_map(vl)
                 .edge_is_constrained_map(el).protect_constraints(true));
-    } catch (std::exception& ex) { fprintf(stderr, "%s\n", ex.what()); done = 0; }
+    } catch (...) { return 0; }
     m->collect_garbage();
-    return done;
+    return 1;
 }
 
 int mesher_n_vertices(SM* m) { return (int)m->number_of_vertices(); }
