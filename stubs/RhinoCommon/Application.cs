@@ -263,9 +263,10 @@ namespace Rhino.Input.Custom
             var option = toggleValue;
             options[englishName] = word =>
             {
-                bool ok = word.Equals(option.Off, StringComparison.OrdinalIgnoreCase) || word.Equals(option.On, StringComparison.OrdinalIgnoreCase);
+                bool on = word.Equals(option.On, StringComparison.OrdinalIgnoreCase);
+                bool ok = on || word.Equals(option.Off, StringComparison.OrdinalIgnoreCase);
                 if (ok)
-                    option.CurrentValue = word.Equals(option.On, StringComparison.OrdinalIgnoreCase);
+                    option.CurrentValue = on;
                 return ok;
             };
             return options.Count;
