@@ -99,19 +99,16 @@ namespace Meshell
 							// Traverse through the edges of the current face
 							foreach (int edgeIndex in edge_ids)
 							{
-								if (mesh.TopologyEdges.IsSwappableEdge(edgeIndex))
-								{
-									int[] face_ids = mesh.TopologyEdges.GetConnectedFaces(edgeIndex);
+								int[] face_ids = mesh.TopologyEdges.GetConnectedFaces(edgeIndex);
 
-									// Search for faces which share this edge
-									if (face_ids.Length == 2)
-									{
-										foreach (var face in face_ids)
-											if (!visited[face])
-											{
-												stack.Enqueue(face);
-											}
-									}
+								// Search for faces which share this edge
+								if (face_ids.Length == 2)
+								{
+									foreach (var face in face_ids)
+										if (!visited[face])
+										{
+											stack.Enqueue(face);
+										}
 								}
 							}
 						}

@@ -15,11 +15,11 @@ namespace Meshell.Tests
     {
         static readonly string[] Cube = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cube.obj"));
 
-        // three wings on the edge x = 0, z = 0: two triangles, one triangle, four triangles
+        // three wings on the edge x = 0, z = 0: two triangles, one triangle, two quads
         static readonly string[] Fan =
         {
             "v 0 0 0", "v 0 1 0", "v 1 0 0", "v 1 1 0", "v -1 0 0", "v 0 0 1", "v 0 1 1", "v 0 0 2", "v 0 1 2",
-            "f 1 3 4", "f 1 4 2", "f 2 5 1", "f 1 2 7", "f 1 7 6", "f 6 7 9", "f 6 9 8",
+            "f 1 3 4", "f 1 4 2", "f 2 5 1", "f 1 2 7 6", "f 6 7 9 8",
         };
 
         // three surfaces on the edge x = 0, z = 0
@@ -47,7 +47,7 @@ namespace Meshell.Tests
         public void MeshellManifolds_replaces_the_mesh_by_its_manifold_parts()
         {
             var doc = Run("MeshellManifolds", Fan);
-            Assert.Equal(new[] { 1, 2, 4 }, Meshes(doc).Select(m => m.Faces.Count).OrderBy(n => n));
+            Assert.Equal(new[] { 1, 2, 2 }, Meshes(doc).Select(m => m.Faces.Count).OrderBy(n => n));
             Assert.Equal(3, doc.Objects.Count());
         }
 
