@@ -63,9 +63,7 @@ namespace Meshell
 
 			if (go.CommandResult() == Result.Success)
 			{
-				var t = go.Object(0).Object();
-
-				if (t != null)
+				if (go.Object(0).Object() != null)
 					return go.Object(0);
 			}
 
@@ -82,13 +80,13 @@ namespace Meshell
 				if (!visited[startFace])
 				{
 					List<int> manifold = new List<int>();
-					var stack = new Queue<int>();
-					stack.Enqueue(startFace);
+					var queue = new Queue<int>();
+					queue.Enqueue(startFace);
 
 					// Perform a floodfill search for connected faces
-					while (stack.Count > 0)
+					while (queue.Count > 0)
 					{
-						int currentFace = stack.Dequeue();
+						int currentFace = queue.Dequeue();
 						if (!visited[currentFace])
 						{
 							visited[currentFace] = true;
@@ -107,7 +105,7 @@ namespace Meshell
 									foreach (var face in face_ids)
 										if (!visited[face])
 										{
-											stack.Enqueue(face);
+											queue.Enqueue(face);
 										}
 								}
 							}
