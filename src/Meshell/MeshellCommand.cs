@@ -48,7 +48,7 @@ namespace Meshell
             if (obj_refs.Length == 0)
                 return Result.Success;
 
-            var sorted_meshes = new System.Collections.Generic.List<Tuple<double, Mesh>>();
+            var sorted_meshes = new List<Tuple<double, Mesh>>();
             foreach (ObjRef o in obj_refs)
             {
                 var mesh = mesh_object(o);
@@ -69,7 +69,7 @@ namespace Meshell
 
             doc.Objects.UnselectAll();
 
-            ///<summary>Create one mesh from all the meshes</summary>
+            // Create one mesh from all the meshes
             Mesh stitched_mesh = new Mesh();
             stitched_mesh.Append(sorted_meshes.Select(tuple => tuple.Item2));
             for (int i = 3; i >= 0 ; i--)
@@ -81,11 +81,7 @@ namespace Meshell
             RhinoApp.WriteLine("Meshell: Stitched tangential gaps.");
 
             // split non-manifold
-            var mesh_parts = get_manifolds(stitched_mesh).Select(faces =>
-            {
-                List<int> fxd;
-                return copy_faces(stitched_mesh, faces, out fxd);
-            }).ToList();
+            var mesh_parts = get_manifolds(stitched_mesh).Select(faces => copy_faces(stitched_mesh, faces, out _)).ToList();
 
             int mesh_count = mesh_parts.Count;
             RhinoApp.WriteLine("Meshell: Detected {0} manifolds.", mesh_count);
