@@ -336,24 +336,24 @@ namespace Meshell
         bool intersect_meshes_alt(Mesh mesh1, Mesh mesh2, out List<Point3d> pts)
         {
             bool intersected = Intersection.MeshMesh(new List<Mesh> { mesh1, mesh2 }, tol_int_option.CurrentValue,
-                out Polyline[] ao, true, out Polyline[] ax, false, out Mesh mm, null, CancellationToken.None, null);
+                out Polyline[] intersections, true, out Polyline[] overlaps, false, out _, null, CancellationToken.None, null);
             pts = new List<Point3d>();
 
             bool remesh1 = false;
             bool remesh2 = false;
 
-            if (!intersected || ao == null || ao.Length == 0)
+            if (!intersected || intersections == null || intersections.Length == 0)
             {
                 return false;
             }
 
-            if (ax != null)
+            if (overlaps != null)
             {
-                ao = ao.Concat(ax).ToArray();
+                intersections = intersections.Concat(overlaps).ToArray();
             }
 
             var pl_crvs = new List<PolylineCurve>();
-            foreach (Polyline pl in ao)
+            foreach (Polyline pl in intersections)
             {
                 pl_crvs.Add(new PolylineCurve(pl));
             }
@@ -384,7 +384,7 @@ namespace Meshell
             {
                 mesh1.CopyFrom(mesh);
                 mesh2.CopyFrom(mesh_2);
-                foreach (Polyline pl in ao)
+                foreach (Polyline pl in intersections)
                 {
                     pts.AddRange(pl);
                 }
