@@ -507,12 +507,10 @@ namespace Meshell
                     {
                         if ((ar1 / ar2 < 0.1) || (ar1 / ar2 > 10))
                         {
-                            {
-                                edges_swapped.Add(e);
-                                processed_faces[cf[0]] = true;
-                                processed_faces[cf[1]] = true;
-                                n++;
-                            }
+                            edges_swapped.Add(e);
+                            processed_faces[cf[0]] = true;
+                            processed_faces[cf[1]] = true;
+                            n++;
                         }
                     }
                 }
@@ -621,8 +619,7 @@ namespace Meshell
 
                     Vector3d nrm_np = Vector3d.CrossProduct(pt2 - pt1, pt3 - pt1);
 
-                    var dp_plus_ne = Vector3d.Multiply(nrm_p, nrm_np);
-                    if (dp_plus_ne <= 0.0)
+                    if (Vector3d.Multiply(nrm_p, nrm_np) <= 0.0)
                     {
                         return false;
                     }
