@@ -1148,7 +1148,7 @@ namespace Meshell
             {
                 if (!nm_mesh.add_face(f.A, f.B, f.C, f.IsQuad ? f.D : -1))
                 {
-                    RhinoApp.WriteLine($"Meshell: A mesh part too complex to remesh. Skipping it...");
+                    RhinoApp.WriteLine("Meshell: A mesh part too complex to remesh. Skipping it...");
                     return false;
                 }    
             }
@@ -1171,7 +1171,7 @@ namespace Meshell
             for (int i = 0; i < nm_mesh.n_faces(); i++)
             {
                 var fac = nm_mesh.get_face(i);
-                remeshed_mesh.Faces.AddFace((int)fac[0], (int)fac[1], (int)fac[2]);
+                remeshed_mesh.Faces.AddFace(fac[0], fac[1], fac[2]);
             }
             remeshed_mesh.UnifyNormals();
             if (!remeshed_mesh.IsValid)
