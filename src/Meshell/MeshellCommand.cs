@@ -263,16 +263,16 @@ namespace Meshell
         {
             // inject polylines into the mesh at intersections
             if (!mesh.GetSelfIntersections(tol_int_option.CurrentValue,
-                out Polyline[] ss_pts, false, out _, false, out _, null, CancellationToken.None, null)
+                out Polyline[] intersections, false, out _, false, out _, null, CancellationToken.None, null)
                )
                 return;
 
             // if no intersections, don't do anything
-            if (ss_pts == null || ss_pts.Length == 0)
+            if (intersections == null || intersections.Length == 0)
                 return;
 
             var pl_crvs = new List<PolylineCurve>();
-            foreach (Polyline pl in ss_pts)
+            foreach (Polyline pl in intersections)
             {
                 pl_crvs.Add(new PolylineCurve(pl));
             }
@@ -893,10 +893,10 @@ namespace Meshell
                 var np = from.Vertices.Point3dAt(id_vec.Key);
                 var vec = id_vec.Value;
 
-                var ints = Intersection.MeshLineSorted(to, new Line(np-vec*tol_int_option.CurrentValue*2.0,vec,maxdist), out int[] ri);
-                if (ints.Length > 0 && ri.Length > 0)
+                var ints = Intersection.MeshLineSorted(to, new Line(np-vec*tol_int_option.CurrentValue*2.0,vec,maxdist), out int[] face_ids);
+                if (ints.Length > 0 && face_ids.Length > 0)
                 {
-                    if (vec.IsParallelTo(to.FaceNormals[ri[0]], 55.0 * Math.PI / 180.0) != 0)
+                    if (vec.IsParallelTo(to.FaceNormals[face_ids[0]], 55.0 * Math.PI / 180.0) != 0)
                     {
                         pull_vertices.Add(id_vec.Key, ints[0] + vec * intact_tol);
                     }
